@@ -1,0 +1,8 @@
+namespace Torrador.FileTransfer.Service.Backend.Processor.Hangfire;
+
+public class LePortalUploadProcessor
+{
+    public LePortalUploadProcessor()
+    {
+    }
+}
