@@ -1,5 +1,6 @@
 // Stand-in for Torrador.MDKM.Database: the MDKM tenant database on SQLite, holding only the tables and columns this service uses.
 using System.Collections.Concurrent;
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Torrador.MDKM.Database.Tables;
 
@@ -17,7 +18,12 @@ public partial class MDKMAppDbContext : DbContext
         set
         {
             _instanceConnectionString = value;
-            CreatedDatabases.GetOrAdd(value, _ => Database.EnsureCreated());
+            CreatedDatabases.GetOrAdd(value, _ =>
+            {
+                var folder = Path.GetDirectoryName(Path.GetFullPath(new SqliteConnectionStringBuilder(value).DataSource));
+                Directory.CreateDirectory(folder!);
+                return Database.EnsureCreated();
+            });
         }
     }
 

@@ -9,7 +9,6 @@ using Torrador.MDKM.Common.Config;
 using Torrador.MDKM.Database;
 using Torrador.MDKM.Database.Tables;
 using Serilog.Context;
-using Torrador.MDKM.Common.Databases;
 using Torrador.MDKM.Common.Helper;
 using Torrador.Hangfire.Extensions;
 using Torrador.FileTransfer.Service.Configuration;

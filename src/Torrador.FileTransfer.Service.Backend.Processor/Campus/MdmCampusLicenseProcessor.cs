@@ -7,6 +7,7 @@ using Microsoft.Extensions.Logging;
 using Torrador.FileTransfer.Service.Common;
 using Torrador.FileTransfer.Service.Common.Interfaces;
 using Torrador.FileTransfer.Service.Configuration;
+using Torrador.Hangfire.Extensions;
 using Torrador.MDKM.Common.Config;
 using Serilog.Context;
 

@@ -5,11 +5,11 @@ using Hangfire.Server;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
-using Torrador.FileTransfer.Service.Backend.Processor.BaseProcessors;
 using Torrador.FileTransfer.Service.Backend.Processor.Internal;
 using Torrador.FileTransfer.Service.Backend.Processor.Hangfire.Attributes;
 using Torrador.FileTransfer.Service.Configuration;
 using Torrador.MDKM.Common.Config;
+using Torrador.Hangfire.Extensions;
 using Torrador.MDKM.Common.Helper;
 using Torrador.MDKM.Database;
 

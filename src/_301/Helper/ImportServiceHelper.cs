@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Hangfire.Server;
 using Microsoft.Extensions.Logging;
-using Torrador.FileTransfer.Service.Backend.Processor._301.Service;
 using Torrador.Hangfire.Extensions;
 using Torrador.MDKM.Common.Helper;
 using Torrador.MDKM.Database;
@@ -19,6 +18,9 @@ namespace Torrador.FileTransfer.Service.Backend.Processor._301.Helper;
 
 public static class ImportServiceHelper
 {
+	/// <summary>The status of an import log entry: files from Running on count as handled.</summary>
+	public enum ProcessStatus { Error = -1, AwaitsImport = 0, Running = 1, Done = 1 }
+
 	private static readonly SemaphoreSlim MaxProcess = new(Math.Max(Environment.ProcessorCount - 2, 1), Math.Max(Environment.ProcessorCount - 2, 1));
 
 	public static string GetMd5OfFileContent(string fullPath)

@@ -31,6 +31,8 @@ namespace Torrador.FileTransfer.Service.Backend.Processor._301
 
         private IQueryable<tMdkImportServiceLog>? _importLogs;
 
+        private MDKMAppDbContext Db { get; set; } = null!;
+
         protected bool UseNetworkDrive { get; set; }
 
         protected string TargetPath { get; set; } = string.Empty;
@@ -70,6 +72,13 @@ namespace Torrador.FileTransfer.Service.Backend.Processor._301
         [SkipWhenPreviousJobIsRunning]
         public override Task Execute(PerformContext context, string tenantName, CancellationToken cancellationToken)
         {
+            if (!LoadConfiguration(tenantName, Logger, context))
+            {
+                return Task.CompletedTask;
+            }
+
+            Db = new MDKMAppDbContext { InstanceConnectionString = DatabaseConnectionHelper.BuildConnectionString(ConfigManager.GetConnection(tenantName)) };
+            _importLogs = Db.TMdkImportServiceLog.Where(l => l.Category!.StartsWith("§301"));
             return CheckSetting(context) ? ImportAndLog(tenantName, Db, Logger, context, cancellationToken) : Task.CompletedTask;
         }
 

@@ -1,0 +1,5 @@
+namespace Torrador.FileTransfer.Service.EdiFact.Templates.MD_Message;
+
+public class ANFM : MBEG
+{
+}
