@@ -5,7 +5,6 @@ using Hangfire.Server;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
-using Torrador.FileTransfer.Service.Backend.Processor.BaseProcessors;
 using Torrador.FileTransfer.Service.Common;
 using Torrador.FileTransfer.Service.Common.Extensions;
 using Torrador.FileTransfer.Service.Common.Interfaces;
@@ -72,12 +71,12 @@ public class LePortalUploadProcessor : BaseBackgroundProcessor<LePortalUploadPro
                 return;
             }
 
-            var helicClientId = WorkerConfiguration.GetGlobalTenantConfig(tenantName, Logger)?.Tenants.FirstOrDefault(c => !string.IsNullOrEmpty(c.HelicClientId))?.HelicClientId ?? string.Empty;
+            var helicClientId = WorkerConfiguration.GetGlobalTenantConfig(tenantName, Logger)?.Tenants.FirstOrDefault(c => !string.IsNullOrEmpty(c.HelicClientId))?.Ik ?? string.Empty;
 
             var valid = await LePortalProcessor.ValidateConfiguration(_mdmScopedDatabaseFactory, context, tenantName, WorkerConfiguration,
                 validDb.ConnectionString, helicClientId, Logger, cancellationToken).ConfigureAwait(false);
 
-            if (!valid.Result)
+            if (!valid.Item1)
             {
                 Logger.LogError(context?.BackgroundJob.Id,
                     $"{nameof(LePortalUploadProcessor)}::{nameof(Execute)} exit because of no valid configuration");
