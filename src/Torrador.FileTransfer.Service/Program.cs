@@ -35,7 +35,7 @@ public static class Program
     /// </summary>
     public static void AddServices(IServiceCollection services, IConfiguration configuration, string connectionFile)
     {
-        services.AddSerilog(logger => logger.ReadFrom.Configuration(configuration).Enrich.FromLogContext().WriteTo.Console());
+        services.AddLogging().AddSerilog(logger => logger.ReadFrom.Configuration(configuration).Enrich.FromLogContext().WriteTo.Console());
         services.AddHangfire(hangfire => hangfire.UseInMemoryStorage());
         services.AddTransient(_ => BindWorkerConfiguration(configuration));
         services.AddSingleton(_ => new ConfigManager(connectionFile));

@@ -1,6 +1,7 @@
 using Hangfire;
 using Hangfire.InMemory;
 using Hangfire.States;
+using Hangfire.Storage;
 using Torrador.FileTransfer.Service.Backend.Processor.Internal;
 
 namespace Torrador.FileTransfer.Service.Tests;
@@ -15,7 +16,7 @@ public class SkipWhenPreviousJobIsRunningAttributeTests
         string? Running()
         {
             using var connection = JobStorage.Current.GetConnection();
-            return connection.GetValueFromHash($"recurring-job:{jobId}", "Running");
+            return ((JobStorageConnection)connection).GetValueFromHash($"recurring-job:{jobId}", "Running");
         }
 
         var first = RecurringJob.TriggerJob(jobId);

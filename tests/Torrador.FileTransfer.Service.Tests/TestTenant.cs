@@ -85,7 +85,7 @@ public sealed class TestTenant : IDisposable
     public T Create<T>()
     {
         _ = Services;
-        var scope = JobActivator.Current.BeginScope(null!);
+        var scope = JobActivator.Current.BeginScope((JobActivatorContext)null!);
         _scopes.Add(scope);
         return (T)scope.Resolve(typeof(T));
     }
