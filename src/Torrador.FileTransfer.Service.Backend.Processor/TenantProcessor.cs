@@ -280,6 +280,7 @@ public class TenantProcessor : IDisposable
                 if (globalTenantConfig is { ImportService301.Activated: true })
                 {
                     BackgroundProcessors.Add(Import301Processor.Register(globalTenantConfig.ImportService301.PollingInterval, ImportQueue, connection.Name));
+                    BackgroundProcessors.Add(ImportArchivProcessor.Register(connection.Name, ImportQueue));
                 }
 
                 if (globalTenantConfig is { ImportService21.Activated: true })

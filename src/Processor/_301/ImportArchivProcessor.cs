@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using Hangfire;
 using Hangfire.Server;
 using Microsoft.EntityFrameworkCore;
 using Torrador.FileTransfer.Service.Backend.Processor._301.Helper;
@@ -111,7 +112,9 @@ namespace Torrador.FileTransfer.Service.Backend.Processor._301
 
         public static string Register(string tenantName, string queueName)
         {
-            return RegisterJob(new TimeSpan(), tenantName, queueName, string.Empty);
+            var jobId = $"{nameof(ImportArchivProcessor)}_{tenantName}";
+            RecurringJob.AddOrUpdate(jobId, queueName, () => new ImportArchivProcessor().Execute(null!, tenantName, CancellationToken.None), CronInfo.ConvertFromPeriodRecurrence(new TimeSpan()).CronExpression, new RecurringJobOptions { TimeZone = TimeZoneInfo.Local });
+            return jobId;
         }
 
         public new static ImportArchivProcessor? RunningInstance { get; private set; }

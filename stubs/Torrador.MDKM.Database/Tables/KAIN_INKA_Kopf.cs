@@ -11,4 +11,9 @@ public class KAIN_INKA_Kopf
     public DateTime? ErstellDat { get; set; }
     public int? Status { get; set; }
     public int? MsgState { get; set; }
+    public string? IkAbsender { get; set; }
+    public string? IkEmpfaenger { get; set; }
+    public string? VersNr { get; set; }
+    public string? FallNr { get; set; }
+    public string? Text { get; set; }
 }

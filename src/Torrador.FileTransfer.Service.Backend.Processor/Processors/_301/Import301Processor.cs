@@ -487,7 +487,7 @@ namespace Torrador.FileTransfer.Service.Backend.Processor._301
         private async Task<(bool, string)> FindDocumentLog(MDKMAppDbContext db, FileSystemInfo fileInfo, bool isKk, CancellationToken cancellationToken)
         {
             // Check if document is already imported
-            var filename = Path.GetFileNameWithoutExtension(fileInfo.Name);
+            var filename = fileInfo.Name;
             var md5 = ImportServiceHelper.GetMd5OfFileContent(fileInfo.FullName);
 
             var documentLog = _importLogs != null ?

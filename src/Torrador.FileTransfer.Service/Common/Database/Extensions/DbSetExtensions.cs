@@ -4,5 +4,6 @@ namespace Torrador.FileTransfer.Service.Common.Database.Extensions;
 
 public static class DbSetExtensions
 {
-    public static void AddOrUpdate<T>(this DbSet<T> set, T entity) where T : class => throw new NotImplementedException();
+    /// <summary>Tracks the entity as added when its generated key is unset, else as modified.</summary>
+    public static void AddOrUpdate<T>(this DbSet<T> set, T entity) where T : class => set.Update(entity);
 }

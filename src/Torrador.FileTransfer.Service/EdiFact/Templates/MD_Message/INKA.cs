@@ -1,12 +1,6 @@
 namespace Torrador.FileTransfer.Service.EdiFact.Templates.MD_Message;
 
-public class INKA
+/// <summary>INKA: an information of the hospital to the health insurance about a case.</summary>
+public class INKA : Message301
 {
-    public FKT FKT { get; set; } = new();
-}
-
-public class FKT
-{
-    public string IkAbsender_03 { get; set; } = string.Empty;
-    public string IkEmpfänger_04 { get; set; } = string.Empty;
 }

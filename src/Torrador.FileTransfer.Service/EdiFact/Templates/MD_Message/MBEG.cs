@@ -1,5 +1,6 @@
 namespace Torrador.FileTransfer.Service.EdiFact.Templates.MD_Message;
 
-public class MBEG
+/// <summary>MBEG: a message of the MD about a case (INV's case number) with its reason (TXT).</summary>
+public class MBEG : Message301
 {
 }
