@@ -1,8 +1,10 @@
 using Hangfire;
 using Hangfire.InMemory;
+using Hangfire.Storage;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 using Serilog;
 using Torrador.FileTransfer.Service.Backend.Processor;
 using Torrador.FileTransfer.Service.Common;
@@ -27,7 +29,14 @@ public static class Program
 
         using var host = builder.Build();
         StartTenantProcessor(host.Services);
-        host.Run();
+        host.Start();
+        using (var connection = JobStorage.Current.GetConnection())
+        {
+            host.Services.GetRequiredService<ILogger<TenantProcessor>>()
+                .LogInformation("Recurring jobs registered: {JobIds}", connection.GetRecurringJobs().Select(job => job.Id));
+        }
+
+        host.WaitForShutdown();
     }
 
     /// <summary>
