@@ -85,7 +85,7 @@ public class MessageHelper301
         element < segment.Length && component < segment[element].Length ? segment[element][component] : string.Empty;
 
     private static string Write(string[][] segment) =>
-        string.Join('+', segment.Select(e => string.Join(':', e.Select(c => string.Concat(c.Select(ch => "?:+'".Contains(ch) ? $"?{ch}" : ch.ToString())))))) + "'";
+        string.Join('+', segment.Select(e => string.Join(':', e.Select(c => c.Replace("?", "??").Replace(":", "?:").Replace("+", "?+").Replace("'", "?'"))))) + "'";
 
     private static async IAsyncEnumerable<T> Read<T>(string file)
     {
