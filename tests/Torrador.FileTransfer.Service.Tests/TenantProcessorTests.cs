@@ -26,7 +26,7 @@ public class TenantProcessorTests
 
         string[] expected =
         [
-            "Import301Processor_Tenant1", "Import21Processor_Tenant1", "InkaQueueProcessor_Tenant1", "MbegQueueProcessor_Tenant1",
+            "Import301Processor_Tenant1", "ImportArchivProcessor_Tenant1", "Import21Processor_Tenant1", "InkaQueueProcessor_Tenant1", "MbegQueueProcessor_Tenant1",
             "InkaRequeuerProcessor_Tenant1", "LePortalUploadProcessor_Tenant1", "CleanUpProcessor_Tenant1",
             "MdmStatisticsUpdaterProcessor_Global", "MdmCampusLicenseProcessor_Global"
         ];
