@@ -44,6 +44,7 @@ public static class Program
         services.AddTransient<IInkaQueueManager, InkaQueueManager>();
         services.AddTransient<IMbegQueueManager, MbegQueueManager>();
         services.AddTransient<IMdmCampusLicenseService, MdmCampusLicenseService>();
+        Torrador.CampusLicense.Manager.Client.MdmCampusLicenseManager.StatisticsFolder = configuration["CampusLicenseManager:StatisticsFolder"];
         services.AddScoped<IUploadService, UploadService>();
         services.AddTransient<MdmScopedDatabaseFactory>();
         services.AddTransient<MDKMAppDbContext>();

@@ -24,10 +24,10 @@ public static class FileHelper
         Directory.CreateDirectory(path);
     }
 
-    /// <summary>Moves the file into the folder under the new name; a failure is logged, not thrown.</summary>
+    /// <summary>Moves the file into the folder under the new name and returns its new full path; a failure is logged, not thrown.</summary>
     public static Task<(string? FullFileName, bool Moved)> MoveFile(string file, string targetFolder, ILogger logger, bool overwrite, string newName)
     {
-        var target = Path.Combine(targetFolder, newName);
+        var target = Path.GetFullPath(Path.Combine(targetFolder, newName));
         try
         {
             File.Move(file, target, overwrite);
