@@ -1,5 +1,4 @@
 // Stand-in for Torrador.MDKM.Database: the MDKM tenant database on SQLite, holding only the tables and columns this service uses.
-using System.Collections.Concurrent;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Torrador.MDKM.Database.Tables;
@@ -8,7 +7,7 @@ namespace Torrador.MDKM.Database;
 
 public partial class MDKMAppDbContext : DbContext
 {
-    private static readonly ConcurrentDictionary<string, bool> CreatedDatabases = new();
+    private static readonly HashSet<string> CreatedDatabases = new();
     private string _instanceConnectionString = string.Empty;
 
     /// <summary>The tenant's connection string; the schema is created from the model on its first use.</summary>
@@ -18,12 +17,15 @@ public partial class MDKMAppDbContext : DbContext
         set
         {
             _instanceConnectionString = value;
-            CreatedDatabases.GetOrAdd(value, _ =>
+            lock (CreatedDatabases)
             {
-                var folder = Path.GetDirectoryName(Path.GetFullPath(new SqliteConnectionStringBuilder(value).DataSource));
-                Directory.CreateDirectory(folder!);
-                return Database.EnsureCreated();
-            });
+                if (!CreatedDatabases.Contains(value))
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(new SqliteConnectionStringBuilder(value).DataSource))!);
+                    Database.EnsureCreated();
+                    CreatedDatabases.Add(value);
+                }
+            }
         }
     }
 
