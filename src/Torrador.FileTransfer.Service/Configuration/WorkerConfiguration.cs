@@ -57,12 +57,6 @@ public class WorkerConfiguration
             valid = false;
         }
 
-        if (!GlobalTenantConfigs.Any())
-        {
-            logger.LogError("WorkerConfiguration: no tenant is configured");
-            valid = false;
-        }
-
         return valid;
     }
 
