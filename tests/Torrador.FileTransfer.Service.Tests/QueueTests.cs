@@ -6,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Torrador.FileTransfer.Service.Backend.Processor;
 using Torrador.FileTransfer.Service.Backend.Processor.Internal;
+using Torrador.FileTransfer.Service.Backend.Processor._301;
 using Torrador.FileTransfer.Service.Common.Interfaces;
 using Torrador.FileTransfer.Service.Common.Manager;
 using Torrador.FileTransfer.Service.EdiFact.Templates.MD_Message;
@@ -87,17 +88,23 @@ public class QueueTests
         Assert.Equal((null, 1), (refused.IsTransmitted, refused.RepetitionCount));
     }
 
-    [Fact]
-    public async Task InkaQueueProcessor_stops_at_the_refused_licence_token_and_leaves_the_queue()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task Queue_processors_stop_at_the_refused_licence_token_and_leave_their_queue(bool mbeg)
     {
         using var tenant = new TestTenant();
         await using var db = tenant.Db();
         db.tMdkInkaQueue.Add(new() { MessageId = 1, Message = "UNB'", OutputFolder = tenant.Path("Send"), FileName = "inka.edi" });
+        db.tMdkMbegQueue.Add(new() { Message = "UNB'", OutputFolder = tenant.Path("Send"), FileName = "mbeg.edi" });
         await db.SaveChangesAsync();
 
-        await tenant.Create<InkaQueueProcessor>().Execute(null!, TestTenant.Name, CancellationToken.None);
+        await (mbeg
+            ? tenant.Create<MbegQueueProcessor>().Execute(null!, TestTenant.Name, CancellationToken.None)
+            : tenant.Create<InkaQueueProcessor>().Execute(null!, TestTenant.Name, CancellationToken.None));
 
-        var entry = Assert.Single(db.tMdkInkaQueue);
+        var entry = mbeg ? Assert.Single(db.tMdkMbegQueue.Select(q => new { q.IsTransmitted, q.RepetitionCount }))
+            : Assert.Single(db.tMdkInkaQueue.Select(q => new { q.IsTransmitted, q.RepetitionCount }));
         Assert.Equal((null, 0), (entry.IsTransmitted, entry.RepetitionCount));
         Assert.False(Directory.Exists(tenant.Path("Send")));
     }
