@@ -103,9 +103,8 @@ public class QueueTests
             ? tenant.Create<MbegQueueProcessor>().Execute(null!, TestTenant.Name, CancellationToken.None)
             : tenant.Create<InkaQueueProcessor>().Execute(null!, TestTenant.Name, CancellationToken.None));
 
-        var entry = mbeg ? Assert.Single(db.tMdkMbegQueue.Select(q => new { q.IsTransmitted, q.RepetitionCount }))
-            : Assert.Single(db.tMdkInkaQueue.Select(q => new { q.IsTransmitted, q.RepetitionCount }));
-        Assert.Equal((null, 0), (entry.IsTransmitted, entry.RepetitionCount));
+        var (inka, mbegEntry) = (Assert.Single(db.tMdkInkaQueue), Assert.Single(db.tMdkMbegQueue));
+        Assert.Equal((null, 0, null, 0), (inka.IsTransmitted, inka.RepetitionCount, mbegEntry.IsTransmitted, mbegEntry.RepetitionCount));
         Assert.False(Directory.Exists(tenant.Path("Send")));
     }
 
