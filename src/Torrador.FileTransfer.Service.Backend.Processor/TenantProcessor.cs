@@ -81,6 +81,7 @@ public class TenantProcessor : IDisposable
     private readonly IServiceScope _serviceScope;
     private IList<string> BackgroundProcessors { get; } = new List<string>();
     private IList<string> DynamicBackgroundProcessors { get; } = new List<string>();
+    private readonly SemaphoreSlim _dynamicBackgroundProcessorsLock = new(1, 1);
 
     #endregion
     #region Construction
@@ -132,10 +133,7 @@ public class TenantProcessor : IDisposable
     private void ConfigurationMonitorOnConfigurationReloaded(object configuration)
     {
         Configuration = configuration as WorkerConfiguration ?? throw new InvalidOperationException();
-        if (!Configuration.DisableMDKWorker)
-        {
-            LoadBackgroundProcessors();
-        }
+        LoadBackgroundProcessors();
     }
 
     private void UnloadDynamicBackendProcessors()
@@ -150,106 +148,118 @@ public class TenantProcessor : IDisposable
 
     private async Task LoadDynamicBackgroundProcessors()
     {
-        if (Configuration.DisableMDKWorker)
+        await _dynamicBackgroundProcessorsLock.WaitAsync().ConfigureAwait(false);
+        try
         {
-            return;
-        }
-
-        UnloadDynamicBackendProcessors();
-
-        var serializer = new XmlSerializer(typeof(LePortalSearchRequests));
-        var connections = ConfigManager.GetConnectionsLst().Where(connection => connection != null).ToList();
-
-        await using var fileStream = new FileStream(LePortalSearchRequestsXmlFilePath, FileMode.Open, FileAccess.Read)
-            .AsAsyncDisposable(out var fileStreamAsync).ConfigureAwait(false);
-        var lePortalSearchRequests = (LePortalSearchRequests?)serializer.Deserialize(fileStreamAsync);
-        if (lePortalSearchRequests?.LePortalSearchRequestGroups == null)
-        {
-            return;
-        }
-
-        foreach (var lePortalSearchRequestGroup in lePortalSearchRequests.LePortalSearchRequestGroups.Where(
-                     lePortalSearchRequestGroup => lePortalSearchRequestGroup.IsActive))
-        {
-            if (lePortalSearchRequestGroup.LePortalSearchRequest == null ||
-                !lePortalSearchRequestGroup.LePortalSearchRequest.Any())
+            if (Configuration.DisableMDKWorker)
             {
-                continue;
+                return;
             }
 
-            foreach (var connection in connections)
+            UnloadDynamicBackendProcessors();
+
+            var serializer = new XmlSerializer(typeof(LePortalSearchRequests));
+            var connections = ConfigManager.GetConnectionsLst().Where(connection => connection != null).ToList();
+
+            await using var fileStream = new FileStream(LePortalSearchRequestsXmlFilePath, FileMode.Open, FileAccess.Read)
+                .AsAsyncDisposable(out var fileStreamAsync).ConfigureAwait(false);
+            var lePortalSearchRequests = (LePortalSearchRequests?)serializer.Deserialize(fileStreamAsync);
+            if (lePortalSearchRequests?.LePortalSearchRequestGroups == null)
             {
-                Debug.Assert(connection != null);
+                return;
+            }
 
-                // get tenant configuration for connection and check if it is valid
-                var globalTenantConfig =
-                    Configuration.GetGlobalTenantConfig(connection.Name, Logger);
-
-                if (globalTenantConfig == null)
+            foreach (var lePortalSearchRequestGroup in lePortalSearchRequests.LePortalSearchRequestGroups.Where(
+                         lePortalSearchRequestGroup => lePortalSearchRequestGroup.IsActive))
+            {
+                if (lePortalSearchRequestGroup.LePortalSearchRequest == null ||
+                    !lePortalSearchRequestGroup.LePortalSearchRequest.Any())
                 {
-                    Logger.LogWarning("No global tenant configuration found for connection {ConnectionName}",
-                        connection.Name);
                     continue;
                 }
 
-                if (!globalTenantConfig.Tenants.Any())
+                foreach (var connection in connections)
                 {
-                    Logger.LogWarning("No tenant configuration found for connection {ConnectionName}",
-                        connection.Name);
-                    continue;
-                }
+                    Debug.Assert(connection != null);
 
-                foreach (var tenantConfig in globalTenantConfig.Tenants)
-                {
-                    if (string.IsNullOrEmpty(tenantConfig.HelicClientId))
+                    // get tenant configuration for connection and check if it is valid
+                    var globalTenantConfig =
+                        Configuration.GetGlobalTenantConfig(connection.Name, Logger);
+
+                    if (globalTenantConfig == null)
                     {
-                        Logger.LogWarning("No HelicClientId found for tenant {TenantName}", tenantConfig.Ik);
+                        Logger.LogWarning("No global tenant configuration found for connection {ConnectionName}",
+                            connection.Name);
                         continue;
                     }
 
-                    if (string.IsNullOrEmpty(tenantConfig.HelicClientSecret))
+                    if (!globalTenantConfig.Tenants.Any())
                     {
-                        Logger.LogWarning("No HelicClientSecret found for tenant {TenantName}", tenantConfig.Ik);
+                        Logger.LogWarning("No tenant configuration found for connection {ConnectionName}",
+                            connection.Name);
                         continue;
                     }
 
-                    if (lePortalSearchRequestGroup.IsOneTimeExecution &&
-                        !string.IsNullOrEmpty(lePortalSearchRequestGroup.ProgramStateKey))
+                    foreach (var tenantConfig in globalTenantConfig.Tenants)
                     {
-                        await using var context = new MDKMAppDbContext()
-                            .AsAsyncDisposable(out var db).ConfigureAwait(false);
-                        db.InstanceConnectionString =
-                            DatabaseConnectionHelper.BuildConnectionString(connection);
-
-                        if (!await db.Database.CanConnectAsync().ConfigureAwait(false))
+                        if (string.IsNullOrEmpty(tenantConfig.HelicClientId))
                         {
-                            Logger.LogError("Database connection for tenant {TenantName} is not valid", connection.Name);
+                            Logger.LogWarning("No HelicClientId found for tenant {TenantName}", tenantConfig.Ik);
                             continue;
                         }
 
-                        ArgumentNullException.ThrowIfNull(db.tMdkProgramState);
-
-                        var programState = await db.tMdkProgramState.FirstOrDefaultAsync(p =>
-                            p.PropertieName == lePortalSearchRequestGroup.ProgramStateKey).ConfigureAwait(false);
-
-                        if (programState != null)
+                        if (string.IsNullOrEmpty(tenantConfig.HelicClientSecret))
                         {
+                            Logger.LogWarning("No HelicClientSecret found for tenant {TenantName}", tenantConfig.Ik);
                             continue;
                         }
+
+                        if (lePortalSearchRequestGroup.IsOneTimeExecution &&
+                            !string.IsNullOrEmpty(lePortalSearchRequestGroup.ProgramStateKey))
+                        {
+                            await using var context = new MDKMAppDbContext()
+                                .AsAsyncDisposable(out var db).ConfigureAwait(false);
+                            db.InstanceConnectionString =
+                                DatabaseConnectionHelper.BuildConnectionString(connection);
+
+                            if (!await db.Database.CanConnectAsync().ConfigureAwait(false))
+                            {
+                                Logger.LogError("Database connection for tenant {TenantName} is not valid", connection.Name);
+                                continue;
+                            }
+
+                            ArgumentNullException.ThrowIfNull(db.tMdkProgramState);
+
+                            var programState = await db.tMdkProgramState.FirstOrDefaultAsync(p =>
+                                p.PropertieName == lePortalSearchRequestGroup.ProgramStateKey).ConfigureAwait(false);
+
+                            if (programState != null)
+                            {
+                                continue;
+                            }
+                        }
+
+                        DynamicBackgroundProcessors.Add(LePortalProcessor.Register(
+                            lePortalSearchRequestGroup.ExecutionInterval,
+                            connection.Name,
+                            tenantConfig.Ik,
+                            lePortalSearchRequestGroup.Name,
+                            lePortalSearchRequestGroup.ProgramStateKey,
+                            connection.Name + "_" + tenantConfig.Ik + "_" + lePortalSearchRequestGroup.Name,
+                            lePortalSearchRequestGroup.LePortalSearchRequest,
+                            MdPortalQueue,
+                            lePortalSearchRequestGroup.IsOneTimeExecution));
                     }
-
-                    DynamicBackgroundProcessors.Add(LePortalProcessor.Register(
-                        lePortalSearchRequestGroup.ExecutionInterval,
-                        connection.Name,
-                        tenantConfig.Ik,
-                        lePortalSearchRequestGroup.Name,
-                        lePortalSearchRequestGroup.ProgramStateKey,
-                        connection.Name + "_" + tenantConfig.Ik + "_" + lePortalSearchRequestGroup.Name,
-                        lePortalSearchRequestGroup.LePortalSearchRequest,
-                        MdPortalQueue,
-                        lePortalSearchRequestGroup.IsOneTimeExecution));
                 }
             }
+        }
+        catch (Exception ex)
+        {
+            Logger.LogError(ex, @"Error loading the LE portal background processors of {FilePath}", LePortalSearchRequestsXmlFilePath);
+        }
+        finally
+        {
+            _dynamicBackgroundProcessorsLock.Release();
         }
     }
 
@@ -372,6 +382,8 @@ public class TenantProcessor : IDisposable
 
     public void Dispose()
     {
+        ConfigurationMonitor.ConfigurationReloaded -= ConfigurationMonitorOnConfigurationReloaded;
+        FileSystemWatcher.Dispose();
         _serviceScope.Dispose();
         GC.SuppressFinalize(this);
     }

@@ -3,13 +3,14 @@ using Hangfire;
 using Hangfire.Storage;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Torrador.FileTransfer.Service.Backend.Processor;
 
 namespace Torrador.FileTransfer.Service.Tests;
 
 public class TenantProcessorTests
 {
     [Fact]
-    public async Task Registers_the_activated_jobs_of_the_sample_configuration_and_follows_a_reload()
+    public async Task Registers_the_activated_jobs_of_the_sample_configuration_and_follows_reloads_also_without_search_requests()
     {
         var root = Directory.CreateTempSubdirectory("sample").FullName;
         var connectionFile = Path.Combine(root, "connections.json");
@@ -34,10 +35,26 @@ public class TenantProcessorTests
         Assert.Superset(expected.ToHashSet(), jobs.ToHashSet());
         Assert.DoesNotContain(jobs, id => id.StartsWith("AmondisProcessor"));
 
-        configuration["WorkerConfiguration:GlobalTenantConfigs:Tenant1:ImportService21:Activated"] = "false";
+        var shipped = TenantProcessor.LePortalSearchRequestsXmlFilePath;
+        TenantProcessor.LePortalSearchRequestsXmlFilePath = Path.Combine(root, "LePortalSearchRequests.xml"); // absent
+        try
+        {
+            configuration["WorkerConfiguration:GlobalTenantConfigs:Tenant1:ImportService21:Activated"] = "false";
+            configuration.Reload();
+            jobs = await WaitForJobs(ids => !ids.Contains("Import21Processor_Tenant1") && ids.Contains("Import301Processor_Tenant1"));
+            Assert.DoesNotContain("Import21Processor_Tenant1", jobs);
+            Assert.Contains("Import301Processor_Tenant1", jobs);
+        }
+        finally
+        {
+            TenantProcessor.LePortalSearchRequestsXmlFilePath = shipped;
+        }
+
+        configuration["WorkerConfiguration:DisableMDKWorker"] = "true";
         configuration.Reload();
-        jobs = await WaitForJobs(ids => !ids.Contains("Import21Processor_Tenant1") && ids.Contains("Import301Processor_Tenant1"));
-        Assert.DoesNotContain("Import21Processor_Tenant1", jobs);
+        jobs = await WaitForJobs(ids => !ids.Contains("LePortalUploadProcessor_Tenant1") && ids.Contains("Import301Processor_Tenant1"));
+        Assert.DoesNotContain("LePortalUploadProcessor_Tenant1", jobs);
+        Assert.Contains("Import301Processor_Tenant1", jobs);
     }
 
     private static async Task<List<string>> WaitForJobs(Func<List<string>, bool> done)
