@@ -56,6 +56,35 @@ public class Import301Tests
         }
     }
 
+    [Theory]
+    [InlineData("password")]
+    [InlineData("message table")]
+    public async Task Import301_leaves_a_file_awaiting_import_when_the_program_gets_no_password_or_its_messages_are_not_stored(string fault)
+    {
+        using var tenant = new TestTenant();
+        tenant["ImportService301:SourceKH"] = tenant.Path("KH");
+        tenant["ImportService301:SourceKK"] = Directory.CreateDirectory(tenant.Path("KK")).FullName;
+        tenant["ImportService301:Target"] = tenant.Path("Target");
+        Write(tenant.Path("KH", "KH1.301"), Interchange("F1"));
+        using (var db = tenant.Db())
+        {
+            if (fault == "password")
+            {
+                File.WriteAllText(tenant.ConnectionFile, File.ReadAllText(tenant.ConnectionFile).Replace("\"Password\":\"\"", "\"Password\":\"not encrypted\""));
+            }
+            else
+            {
+                db.Database.ExecuteSqlRaw("DROP TABLE tMdkAnfmMbeg");
+            }
+        }
+
+        await tenant.Create<Import301Processor>().Execute(null!, TestTenant.Name, CancellationToken.None);
+
+        Assert.Empty(Directory.GetFiles(tenant.Path("Target", "[Archiv]")));
+        using var check = tenant.Db();
+        Assert.Equal(0, Assert.Single(check.TMdkImportServiceLog).Status);
+    }
+
     [Fact]
     public async Task ImportArchiv_imports_the_archived_files_with_logs_and_state_and_then_stops()
     {

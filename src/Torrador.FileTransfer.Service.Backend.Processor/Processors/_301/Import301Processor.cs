@@ -70,16 +70,16 @@ namespace Torrador.FileTransfer.Service.Backend.Processor._301
         }
 
         [SkipWhenPreviousJobIsRunning]
-        public override Task Execute(PerformContext context, string tenantName, CancellationToken cancellationToken)
+        public override async Task Execute(PerformContext context, string tenantName, CancellationToken cancellationToken)
         {
             if (!LoadConfiguration(tenantName, Logger, context))
             {
-                return Task.CompletedTask;
+                return;
             }
 
-            Db = new MDKMAppDbContext { InstanceConnectionString = DatabaseConnectionHelper.BuildConnectionString(ConfigManager.GetConnection(tenantName)) };
+            await using var db = Db = new MDKMAppDbContext { InstanceConnectionString = DatabaseConnectionHelper.BuildConnectionString(ConfigManager.GetConnection(tenantName)) };
             _importLogs = Db.TMdkImportServiceLog.Where(l => l.Category!.StartsWith("§301"));
-            return CheckSetting(context) ? ImportAndLog(tenantName, Db, Logger, context, cancellationToken) : Task.CompletedTask;
+            await (CheckSetting(context) ? ImportAndLog(tenantName, Db, Logger, context, cancellationToken) : Task.CompletedTask).ConfigureAwait(false);
         }
 
         private bool CheckSetting(PerformContext context)
@@ -415,7 +415,7 @@ namespace Torrador.FileTransfer.Service.Backend.Processor._301
                 var fileInfoAfterImport = Directory
                     .GetFiles(directory, $"*{newFileName}").FirstOrDefault() ?? string.Empty;
 
-                await ImportAnfmOrMbegMessage<EdiFact.Templates.MD_Message.ANFM>(
+                var anfmCount = await ImportAnfmOrMbegMessage<EdiFact.Templates.MD_Message.ANFM>(
                         db
                         , fileInfoAfterImport
                         , logger
@@ -423,13 +423,18 @@ namespace Torrador.FileTransfer.Service.Backend.Processor._301
                         , cancellationToken)
                     .ConfigureAwait(false);
 
-                await ImportAnfmOrMbegMessage<EdiFact.Templates.MD_Message.MBEG>(
+                var mbegCount = await ImportAnfmOrMbegMessage<EdiFact.Templates.MD_Message.MBEG>(
                         db
                         , fileInfoAfterImport
                         , logger
                         , context
                         , cancellationToken)
                     .ConfigureAwait(false);
+
+                if (anfmCount < 0 || mbegCount < 0)
+                {
+                    throw new InvalidOperationException($"The ANFM and MBEG messages of '{fileInfoAfterImport}' could not be imported.");
+                }
 
                 // After the ANFM and MBEG messages import the data to db again.
                 await ImportData2Db(fileInfoAfterImport, logger, context).ConfigureAwait(false);
@@ -615,7 +620,7 @@ namespace Torrador.FileTransfer.Service.Backend.Processor._301
                     , ex
                     , $"An error occurred in {nameof(Import301Processor)}::{nameof(BuildArgString4Exe)}()");
 
-                return string.Empty;
+                throw;
             }
         }
 
