@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Torrador.FileTransfer.Service.Backend.Processor.Amondis;
 
 namespace Torrador.FileTransfer.Service.Tests;
@@ -37,5 +38,25 @@ public class AmondisTests
             File.SetCreationTime(path, created);
             return path;
         }
+    }
+
+    [Fact]
+    public async Task Execute_keeps_a_file_unmarked_while_the_database_is_unreachable()
+    {
+        using var tenant = new TestTenant();
+        var folder = Directory.CreateDirectory(tenant.Path("amondis")).FullName;
+        tenant["Amondis:ImportPath"] = folder;
+        File.WriteAllLines(Path.Combine(folder, "new.csv"), ["CaseIdHospital;InvoiceNumber;OutstandingAmount", "C1;R1;10"]);
+        var connections = File.ReadAllText(tenant.ConnectionFile);
+        File.WriteAllText(tenant.ConnectionFile, JsonSerializer.Serialize(new[] { new { TestTenant.Name, Database = tenant.Root } })); // a folder, no database
+
+        await tenant.Create<AmondisProcessor>().Execute(null!, TestTenant.Name, CancellationToken.None);
+        Assert.Equal(["new.csv"], Directory.GetFiles(folder).Select(Path.GetFileName));
+
+        File.WriteAllText(tenant.ConnectionFile, connections);
+        await tenant.Create<AmondisProcessor>().Execute(null!, TestTenant.Name, CancellationToken.None);
+        Assert.Equal(["new$.csv"], Directory.GetFiles(folder).Select(Path.GetFileName));
+        using var db = tenant.Db();
+        Assert.Equal("C1", Assert.Single(db.tMdkAmondisImport).CaseIdHospital);
     }
 }

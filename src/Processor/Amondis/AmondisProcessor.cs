@@ -25,6 +25,7 @@ namespace Torrador.FileTransfer.Service.Backend.Processor.Amondis
     public class AmondisProcessor : BaseBackgroundProcessor<AmondisProcessor>
     {
         private System.Collections.Generic.IList<AmondisImportFileModel> _importFileModels = new System.Collections.Generic.List<AmondisImportFileModel>();
+        private System.Collections.Generic.IList<FileInfo> _readFiles = new System.Collections.Generic.List<FileInfo>();
 
         /// <summary>
         /// Initializes a new instance of the <see cref="AmondisProcessor"/> class.
@@ -90,6 +91,14 @@ namespace Torrador.FileTransfer.Service.Backend.Processor.Amondis
 
                     ProcessFiles(tenant.Amondis.ImportPath);
                     await ImportToDatabase(mdkmConnectionString, cancellationToken).ConfigureAwait(false);
+
+                    // mark the files as imported only once their rows are in the database
+                    foreach (var fileInfo in _readFiles)
+                    {
+                        var sOldBareFileName = Path.GetFileNameWithoutExtension(fileInfo.FullName);
+                        var sNewFilePath = Path.Combine(fileInfo.DirectoryName ?? "", $"{sOldBareFileName}${fileInfo.Extension}");
+                        fileInfo.MoveTo(sNewFilePath, true);
+                    }
                 }
                 catch (Exception e)
                 {
@@ -127,7 +136,7 @@ namespace Torrador.FileTransfer.Service.Backend.Processor.Amondis
                 }
             }
 
-            await Parallel.ForEachAsync(_importFileModels, cancellationToken, Action).ConfigureAwait(false);
+            await Parallel.ForEachAsync(_importFileModels.DistinctBy(m => (m.CaseIdHospital, m.InvoiceNumber, m.OutstandingAmount, m.CreationDate)), cancellationToken, Action).ConfigureAwait(false);
 
             await using var mdkmContext = ServiceProvider.GetRequiredService<MDKMAppDbContext>().AsAsyncDisposable(out var mdkmDb).ConfigureAwait(false);
             {
@@ -169,9 +178,7 @@ namespace Torrador.FileTransfer.Service.Backend.Processor.Amondis
                     }
                 }
 
-                var sOldBareFileName = Path.GetFileNameWithoutExtension(fileInfo.FullName);
-                var sNewFilePath = Path.Combine(fileInfo.DirectoryName ?? "", $"{sOldBareFileName}${fileInfo.Extension}");
-                fileInfo.MoveTo(sNewFilePath, true);
+                _readFiles.Add(fileInfo);
             }
         }
     }
