@@ -2,6 +2,7 @@ using Hangfire;
 using Hangfire.Common;
 using Hangfire.Server;
 using Hangfire.Storage;
+using Microsoft.EntityFrameworkCore;
 using Torrador.FileTransfer.Service.Backend.Processor;
 using Torrador.FileTransfer.Service.Backend.Processor.LePortal;
 using Torrador.FileTransfer.Service.Common.FileModels;
@@ -48,6 +49,24 @@ public class LePortalTests
             Assert.DoesNotContain(db.tMdkLeProcess, p => p.VorgangsId == "A-3");
             Assert.Equal(16, db.tMdkLeProcessUpdateState.Count());
         }
+    }
+
+    [Fact]
+    public async Task OneTimeRunWhoseRunCannotBeStoredFailsAndStaysDue()
+    {
+        using var t = Tenant();
+        Process(t, "A-1", "Anforderung");
+        await using (var db = t.Db())
+        {
+            await db.Database.ExecuteSqlRawAsync("DROP TABLE tMdkLeProcessUpdateState");
+        }
+
+        var context = new PerformContext(JobStorage.Current, JobStorage.Current.GetConnection(),
+            new BackgroundJob("job-1", Job.FromExpression(() => Console.WriteLine()), DateTime.UtcNow), new JobCancellationToken(false));
+        await Assert.ThrowsAnyAsync<Exception>(() => Run(t, context, true));
+
+        await using var check = t.Db();
+        Assert.Empty(check.tMdkProgramState);
     }
 
     [Fact]

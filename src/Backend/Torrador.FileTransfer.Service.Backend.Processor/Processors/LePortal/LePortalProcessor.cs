@@ -453,8 +453,9 @@ public class LePortalProcessor : BaseBackgroundProcessor<LePortalProcessor>
             }
 
 
+            using var documentFolderTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             var leFolder = await dbManager
-                .GetDocumentFolder(CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+                .GetDocumentFolder(documentFolderTokenSource)
                 .ConfigureAwait(false);
             if (string.IsNullOrEmpty(leFolder))
             {
@@ -854,6 +855,7 @@ public class LePortalProcessor : BaseBackgroundProcessor<LePortalProcessor>
                 ex,
                 $"{nameof(LePortalProcessor)}::CompletionPipelines() aborted with exception."
             );
+            throw;
         }
         finally
         {
