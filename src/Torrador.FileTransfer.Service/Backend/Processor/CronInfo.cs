@@ -14,18 +14,20 @@ namespace Torrador.FileTransfer.Service.Backend.Processor
         /// <summary>
         /// Converts a periodic recurrence interval to a cron expression.
         /// </summary>
-        /// <param name="periodRecurrence">The periodic recurrence interval (minutes or hours only).</param>
+        /// <param name="periodRecurrence">The periodic recurrence interval (minutes, hours or days).</param>
         /// <exception cref="ArgumentException">Thrown when the time span includes seconds.</exception>
         public static CronInfo ConvertFromPeriodRecurrence(TimeSpan periodRecurrence)
         {
-            if (periodRecurrence.Hours >= 1)
+            if (periodRecurrence.TotalHours >= 1)
             {
                 if (periodRecurrence.Seconds != 0)
                 {
                     throw new ArgumentException("Seconds not allowed when hours are specified.");
                 }
 
-                return new CronInfo($"{periodRecurrence.Minutes} */{periodRecurrence.Hours} * * *");
+                return new CronInfo(periodRecurrence.Days >= 1
+                    ? $"{periodRecurrence.Minutes} {periodRecurrence.Hours} */{periodRecurrence.Days} * *"
+                    : $"{periodRecurrence.Minutes} */{periodRecurrence.Hours} * * *");
             }
 
             if (periodRecurrence.Minutes > 1)
