@@ -302,11 +302,11 @@ public class Import21Processor : BaseBackgroundProcessor<Import21Processor>
         }
     }
 
-    protected static async Task Import2Db(string targetPath, string importExePath, string connectionName, ILogger logger, PerformContext? context, CancellationToken cancellationToken)
+    protected static async Task<bool> Import2Db(string targetPath, string importExePath, string connectionName, ILogger logger, PerformContext? context, CancellationToken cancellationToken)
     {
         if (cancellationToken.IsCancellationRequested)
         {
-            return;
+            return false;
         }
 
         List<int> processIds = Process.GetProcessesByName("3MMDKAssistent").Select(p => p.Id).ToList();
@@ -327,7 +327,7 @@ public class Import21Processor : BaseBackgroundProcessor<Import21Processor>
         if (Process.GetProcessesByName("3MMDKAssistent").Any())
         {
             logger.LogError("3MMDKAssistent.exe is still running! Can not start new import process!");
-            return;
+            return false;
         }
 
         // check if Import.Exe exists
@@ -346,6 +346,7 @@ public class Import21Processor : BaseBackgroundProcessor<Import21Processor>
 
         string argString = BuildArgString4Exe(targetPath, importExePath, connectionName, logger, context);
         await ImportServiceHelper.StartImportExe(importExePath, argString, logger, context).ConfigureAwait(false);
+        return true;
     }
 
     private static async Task ImportAndLog(string targetPath, string sourcePath, string importExePath,
@@ -369,7 +370,10 @@ public class Import21Processor : BaseBackgroundProcessor<Import21Processor>
             return;
         }
 
-        await Import2Db(targetPath, importExePath, connectionName, logger, context, cancellationToken).ConfigureAwait(false);
+        if (!await Import2Db(targetPath, importExePath, connectionName, logger, context, cancellationToken).ConfigureAwait(false))
+        {
+            return;
+        }
 
         // make sure all files all readable and not locked
         bool fileLocked = await AreFilesUnlocked(targetFiles, logger, context, cancellationToken).ConfigureAwait(false);
@@ -432,7 +436,7 @@ public class Import21Processor : BaseBackgroundProcessor<Import21Processor>
                 retries++;
             } while (isFileInUse && retries < 10 && !cancellationToken.IsCancellationRequested);
 
-            if (retries < 10)
+            if (!isFileInUse)
             {
                 return true;
             }
