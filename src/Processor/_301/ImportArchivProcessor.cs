@@ -95,17 +95,19 @@ namespace Torrador.FileTransfer.Service.Backend.Processor._301
                 }
                 finally
                 {
+                    RunningInstance = null;
                     if (UseNetworkDrive)
                     {
                         ImpersonateUser.UndoImpersonation();
                     }
-                    if (noException && db != null)
+                    await using (db)
                     {
-                        // Set the import to now
-                        await ImportServiceHelper.UpdateState(db, ProcessName, $"Import ANFM Nachrichten von Archiv für Tenant {tenantName}.", Logger, context).ConfigureAwait(false);
-                        await db.DisposeAsync().ConfigureAwait(false);
+                        if (noException && db != null)
+                        {
+                            // Set the import to now
+                            await ImportServiceHelper.UpdateState(db, ProcessName, $"Import ANFM Nachrichten von Archiv für Tenant {tenantName}.", Logger, context).ConfigureAwait(false);
+                        }
                     }
-                    RunningInstance = null;
                 }
             }
         }
@@ -251,7 +253,7 @@ namespace Torrador.FileTransfer.Service.Backend.Processor._301
             catch (Exception ex)
             {
                 logger.LogWarning(ex, "No need to import ANFM");
-                return true;
+                throw;
             }
         }
     }
