@@ -128,7 +128,7 @@ namespace Torrador.FileTransfer.Service.Backend.Processor.Campus
                 if (tenantConnectionStrings.Any())
                 {
 
-                    var statsFile = await licenseManager.GetStatisticsFile(year, quarter).ConfigureAwait(false);
+                    await using var statsFile = await licenseManager.GetStatisticsFile(year, quarter).ConfigureAwait(false);
 
 
                     if (statsFile == null)
@@ -163,9 +163,17 @@ namespace Torrador.FileTransfer.Service.Backend.Processor.Campus
                     }
 
 #pragma warning disable S1121
-                    await using (var tmpFileStream = new FileStream(tempFileName, FileMode.Create, FileAccess.Write))
+                    try
                     {
-                        await statsFile.CopyToAsync(tmpFileStream, cancellationToken).ConfigureAwait(false);
+                        await using (var tmpFileStream = new FileStream(tempFileName, FileMode.Create, FileAccess.Write))
+                        {
+                            await statsFile.CopyToAsync(tmpFileStream, cancellationToken).ConfigureAwait(false);
+                        }
+                    }
+                    catch
+                    {
+                        File.Delete(tempFileName);
+                        throw;
                     }
 
                     foreach (var tenantConnectionString in tenantConnectionStrings)
