@@ -77,7 +77,8 @@ namespace Torrador.FileTransfer.Service.Backend.Processor._301
                 return;
             }
 
-            await using var db = Db = new MDKMAppDbContext { InstanceConnectionString = DatabaseConnectionHelper.BuildConnectionString(ConfigManager.GetConnection(tenantName)) };
+            Db = new MDKMAppDbContext { InstanceConnectionString = DatabaseConnectionHelper.BuildConnectionString(ConfigManager.GetConnection(tenantName)) };
+            await using var dbDisposable = Db.ConfigureAwait(false);
             _importLogs = Db.TMdkImportServiceLog.Where(l => l.Category!.StartsWith("§301"));
             await (CheckSetting(context) ? ImportAndLog(tenantName, Db, Logger, context, cancellationToken) : Task.CompletedTask).ConfigureAwait(false);
         }
