@@ -66,16 +66,14 @@ public class Import301Tests
         tenant["ImportService301:SourceKK"] = Directory.CreateDirectory(tenant.Path("KK")).FullName;
         tenant["ImportService301:Target"] = tenant.Path("Target");
         Write(tenant.Path("KH", "KH1.301"), Interchange("F1"));
-        using (var db = tenant.Db())
+        if (fault == "password")
         {
-            if (fault == "password")
-            {
-                File.WriteAllText(tenant.ConnectionFile, File.ReadAllText(tenant.ConnectionFile).Replace("\"Password\":\"\"", "\"Password\":\"not encrypted\""));
-            }
-            else
-            {
-                db.Database.ExecuteSqlRaw("DROP TABLE tMdkAnfmMbeg");
-            }
+            File.WriteAllText(tenant.ConnectionFile, File.ReadAllText(tenant.ConnectionFile).Replace("\"Password\":\"\"", "\"Password\":\"not encrypted\""));
+        }
+        else
+        {
+            using var db = tenant.Db();
+            db.Database.ExecuteSqlRaw("DROP TABLE tMdkAnfmMbeg");
         }
 
         await tenant.Create<Import301Processor>().Execute(null!, TestTenant.Name, CancellationToken.None);
