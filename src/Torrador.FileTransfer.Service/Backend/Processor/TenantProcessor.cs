@@ -107,7 +107,7 @@ public class TenantProcessor : IDisposable
 
     private void FileSystemWatcherOnDeleted(object sender, FileSystemEventArgs e)
     {
-        UnloadDynamicBackendProcessors();
+        UnloadDynamicBackgroundProcessors();
     }
 
     private void FileSystemWatcherOnCreated(object sender, FileSystemEventArgs e)
@@ -136,7 +136,7 @@ public class TenantProcessor : IDisposable
         LoadBackgroundProcessors();
     }
 
-    private void UnloadDynamicBackendProcessors()
+    private void UnloadDynamicBackgroundProcessors()
     {
         foreach (var job in DynamicBackgroundProcessors)
         {
@@ -156,7 +156,7 @@ public class TenantProcessor : IDisposable
                 return;
             }
 
-            UnloadDynamicBackendProcessors();
+            UnloadDynamicBackgroundProcessors();
 
             var serializer = new XmlSerializer(typeof(LePortalSearchRequests));
             var connections = ConfigManager.GetConnectionsLst().Where(connection => connection != null).ToList();

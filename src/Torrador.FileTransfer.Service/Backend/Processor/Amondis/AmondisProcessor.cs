@@ -109,7 +109,7 @@ namespace Torrador.FileTransfer.Service.Backend.Processor.Amondis
 
         private async Task ImportToDatabase(string connectionString, CancellationToken cancellationToken)
         {
-            async ValueTask Action(AmondisImportFileModel model, CancellationToken cts)
+            async ValueTask ImportModel(AmondisImportFileModel model, CancellationToken cToken)
             {
                 await using var context = new MDKMAppDbContext().AsAsyncDisposable(out var db).ConfigureAwait(false);
                 
@@ -119,7 +119,7 @@ namespace Torrador.FileTransfer.Service.Backend.Processor.Amondis
                         i.CaseIdHospital == model.CaseIdHospital
                         && i.InvoiceNumber == model.InvoiceNumber
                         && i.OutstandingAmount == model.OutstandingAmount
-                        && i.CreationDate == model.CreationDate, cts).ConfigureAwait(false);
+                        && i.CreationDate == model.CreationDate, cToken).ConfigureAwait(false);
                 if (existingImport == null)
                 {
                     var import = new tMdkAmondisImport
@@ -130,13 +130,13 @@ namespace Torrador.FileTransfer.Service.Backend.Processor.Amondis
                         CreationDate = model.CreationDate
                     };
 
-                    await db.tMdkAmondisImport.AddAsync(import, cts).ConfigureAwait(false);
+                    await db.tMdkAmondisImport.AddAsync(import, cToken).ConfigureAwait(false);
 
-                    await db.SaveChangesAsync(cts).ConfigureAwait(false);
+                    await db.SaveChangesAsync(cToken).ConfigureAwait(false);
                 }
             }
 
-            await Parallel.ForEachAsync(_importFileModels.DistinctBy(m => (m.CaseIdHospital, m.InvoiceNumber, m.OutstandingAmount, m.CreationDate)), cancellationToken, Action).ConfigureAwait(false);
+            await Parallel.ForEachAsync(_importFileModels.DistinctBy(m => (m.CaseIdHospital, m.InvoiceNumber, m.OutstandingAmount, m.CreationDate)), cancellationToken, ImportModel).ConfigureAwait(false);
 
             await using var mdkmContext = ServiceProvider.GetRequiredService<MDKMAppDbContext>().AsAsyncDisposable(out var mdkmDb).ConfigureAwait(false);
             {

@@ -55,9 +55,9 @@ namespace Torrador.FileTransfer.Service.Backend.Processor.Campus
 
 
                 ConfigManager.ReadConfigFile();
-                var dtebQuarter = DateFunctions.GetConsideredQuarterAndYear((WorkerConfiguration.StatisticsUpdateTime ?? DateTime.Now));
-                var quarter = dtebQuarter.quarter;
-                var year = dtebQuarter.year;
+                var consideredQuarterAndYear = DateFunctions.GetConsideredQuarterAndYear(WorkerConfiguration.StatisticsUpdateTime ?? DateTime.Now);
+                var quarter = consideredQuarterAndYear.quarter;
+                var year = consideredQuarterAndYear.year;
 
                 var statisticsUpdateTime = WorkerConfiguration.StatisticsUpdateTime;
 
@@ -99,11 +99,11 @@ namespace Torrador.FileTransfer.Service.Backend.Processor.Campus
                     ArgumentNullException.ThrowIfNull(command.Connection, "Command connection was null");
                     await command.Connection.OpenAsync(cancellationToken).ConfigureAwait(false);
 
-                    var npq = (int?)await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false);
+                    var statisticsCount = (int?)await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false);
 
                     await command.Connection.CloseAsync().ConfigureAwait(false);
 
-                    if (npq > 0 && WorkerConfiguration.ForceUpdateStatistics != true)
+                    if (statisticsCount > 0 && WorkerConfiguration.ForceUpdateStatistics != true)
                     {
                         Logger.LogInformation(context?.BackgroundJob.Id,
                             "Statistics already exists in database. Use appSettings to enable force overwrite! Tenant: {ConnectionName}",

@@ -37,8 +37,8 @@ public class CleanUpProcessor : BaseBackgroundProcessor<CleanUpProcessor>
     public override async Task Execute(PerformContext context, string tenantName, CancellationToken cancellationToken)
     {
         Logger.LogTrace(context?.BackgroundJob.Id,"Start CleanUpProcessor for tenant {TenantName}",tenantName);
-        var isValid = await ValidateDatabaseConnection(ConfigManager, tenantName, context).ConfigureAwait(false);
-        if (!isValid.IsValid)
+        var validDb = await ValidateDatabaseConnection(ConfigManager, tenantName, context).ConfigureAwait(false);
+        if (!validDb.IsValid)
         {
             Logger.LogInformation(context?.BackgroundJob.Id, "Database connection for tenant {TenantName} is not valid.",tenantName);
             return;
@@ -46,7 +46,7 @@ public class CleanUpProcessor : BaseBackgroundProcessor<CleanUpProcessor>
         try
         {
             await using var dbDisposable = new MDKMAppDbContext().AsAsyncDisposable(out var db).ConfigureAwait(false);
-            db.InstanceConnectionString = isValid.ConnectionString;
+            db.InstanceConnectionString = validDb.ConnectionString;
             
             if (!await db.Database.CanConnectAsync(cancellationToken).ConfigureAwait(false))
             {

@@ -376,8 +376,8 @@ public class Import21Processor : BaseBackgroundProcessor<Import21Processor>
         }
 
         // make sure all files all readable and not locked
-        bool fileLocked = await AreFilesUnlocked(targetFiles, logger, context, cancellationToken).ConfigureAwait(false);
-        if (!fileLocked)
+        bool filesUnlocked = await AreFilesUnlocked(targetFiles, logger, context, cancellationToken).ConfigureAwait(false);
+        if (!filesUnlocked)
         {
             // error is logged within AreFilesUnlocked
             return;

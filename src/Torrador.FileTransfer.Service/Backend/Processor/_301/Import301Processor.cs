@@ -316,11 +316,11 @@ namespace Torrador.FileTransfer.Service.Backend.Processor._301
             }
         }
 
-        protected IEnumerable<(FileInfo FileInfo, string MidateTime)> SortFilesWithUnb(
+        protected IEnumerable<(FileInfo FileInfo, string EarliestMessageTime)> SortFilesWithUnb(
             IEnumerable<FileInfo> fileInfos
             , PerformContext? context)
         {
-            IList<(FileInfo FileInfo, string MidateTime)> earliestMessageFileDtos = new List<(FileInfo FileInfo, string MidateTime)>();
+            IList<(FileInfo FileInfo, string EarliestMessageTime)> earliestMessageFileDtos = new List<(FileInfo FileInfo, string EarliestMessageTime)>();
 
             foreach (var fileInfo in fileInfos)
             {
@@ -339,7 +339,7 @@ namespace Torrador.FileTransfer.Service.Backend.Processor._301
                 }
             }
 
-            earliestMessageFileDtos = earliestMessageFileDtos.OrderBy(f => f.MidateTime).ToList();
+            earliestMessageFileDtos = earliestMessageFileDtos.OrderBy(f => f.EarliestMessageTime).ToList();
 
             return earliestMessageFileDtos;
 
@@ -348,14 +348,14 @@ namespace Torrador.FileTransfer.Service.Backend.Processor._301
                 try
                 {
                     var allContent = File.ReadAllText(file.FullName);
-                    Match match1 = new Regex("UNB\\+UNOC\\:\\d\\+\\d{9}\\+\\d{9}\\+(?<CreationDate>\\d{6}):(?<CreationTime>\\d{4})").Match(allContent);
+                    Match match = new Regex("UNB\\+UNOC\\:\\d\\+\\d{9}\\+\\d{9}\\+(?<CreationDate>\\d{6}):(?<CreationTime>\\d{4})").Match(allContent);
 
                     var earliestMessageTime = "";
 
-                    if (match1.Success && match1.Groups["CreationDate"] != null)
+                    if (match.Success && match.Groups["CreationDate"] != null)
                     {
-                        var creationDate = match1.Groups["CreationDate"].Value;
-                        var creationTime = match1.Groups["CreationTime"].Value;
+                        var creationDate = match.Groups["CreationDate"].Value;
+                        var creationTime = match.Groups["CreationTime"].Value;
 
                         earliestMessageTime = creationDate + creationTime;
 

@@ -79,7 +79,7 @@ public class MbegQueueProcessor : BaseBackgroundProcessor<MbegQueueProcessor>
 
         var connectionString = MDKM.Common.Helper.DatabaseConnectionHelper.BuildConnectionString(instance);
 
-        await using var context1 = new MDKMAppDbContext().AsAsyncDisposable(out var dbContext).ConfigureAwait(false);
+        await using var dbContextDisposable = new MDKMAppDbContext().AsAsyncDisposable(out var dbContext).ConfigureAwait(false);
 
         dbContext.InstanceConnectionString = connectionString;
 

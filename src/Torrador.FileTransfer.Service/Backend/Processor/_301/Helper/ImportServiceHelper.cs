@@ -65,12 +65,12 @@ public static class ImportServiceHelper
 
 			var min = "19000101".PadRight(dateString.Length, '0'); // find min number with the same dime
 
-			long.TryParse(dateString, out var ds);
-			long.TryParse(min, out var mi);
+			long.TryParse(dateString, out var dateNumber);
+			long.TryParse(min, out var minNumber);
 
-			var match2 = match.Success && ds > mi; // check if passed time is great than min number with the same dimen
+			var isAfterMin = match.Success && dateNumber > minNumber; // check if passed time is great than min number with the same dimen
 
-			if(dateString.Length is < 8 or > 14 || !match2)
+			if(dateString.Length is < 8 or > 14 || !isAfterMin)
 				throw new ArgumentException("input string is not valid DateTime");
 
 			dateString = dateString.PadRight(14, '0');
