@@ -58,7 +58,7 @@ namespace Torrador.FileTransfer.Service.Backend.Processor
                     {
                         return;
                     }
-                    var connectionString = MDKM.Common.Helper.DatabaseConnectionHelper.BuildConnectionString(connection);
+                    var connectionString = DatabaseConnectionHelper.BuildConnectionString(connection);
                     await using var dbContextDisposable = new MDKMAppDbContext().AsAsyncDisposable(out MDKMAppDbContext dbContext).ConfigureAwait(false);
                     dbContext.InstanceConnectionString = connectionString;
                     // enqueue new messages

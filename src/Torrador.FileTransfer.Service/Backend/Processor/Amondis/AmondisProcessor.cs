@@ -24,8 +24,8 @@ namespace Torrador.FileTransfer.Service.Backend.Processor.Amondis
 
     public class AmondisProcessor : BaseBackgroundProcessor<AmondisProcessor>
     {
-        private System.Collections.Generic.IList<AmondisImportFileModel> _importFileModels = new System.Collections.Generic.List<AmondisImportFileModel>();
-        private System.Collections.Generic.IList<FileInfo> _readFiles = new System.Collections.Generic.List<FileInfo>();
+        private IList<AmondisImportFileModel> _importFileModels = new List<AmondisImportFileModel>();
+        private IList<FileInfo> _readFiles = new List<FileInfo>();
 
         /// <summary>
         /// Initializes a new instance of the <see cref="AmondisProcessor"/> class.

@@ -5,7 +5,6 @@ using Hangfire.Server;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
-using Torrador.FileTransfer.Service.Backend.Processor.Internal;
 using Torrador.FileTransfer.Service.Backend.Processor.Hangfire.Attributes;
 using Torrador.FileTransfer.Service.Configuration;
 using Torrador.MDKM.Common.Config;
@@ -105,7 +104,7 @@ public class CleanUpProcessor : BaseBackgroundProcessor<CleanUpProcessor>
             var date = DateTime.Now.AddDays(-1 * numberOfDays).ToString("yyyy-MM-dd");
             sql = $"select Id from Hangfire.[Job] where cast(CreatedAt as Date) < '{date}'";
             var jobs = db.Database.SqlQueryRaw<long>(sql).ToList();
-            var ids = string.Join(",", jobs.Select<long, string>(j => $"'{j}'"));
+            var ids = string.Join(",", jobs.Select(j => $"'{j}'"));
 
             if (jobs.Count == 0)
             {
@@ -121,8 +120,7 @@ public class CleanUpProcessor : BaseBackgroundProcessor<CleanUpProcessor>
             foreach (var j in jobs)
             {
                 sql = $"delete from Hangfire.[Hash] where [Key] like 'Logger_Seq_%_JobId={j}'";
-                var ires = await db.Database.ExecuteSqlRawAsync(sql).ConfigureAwait(false);
-                res += ires;
+                res += await db.Database.ExecuteSqlRawAsync(sql).ConfigureAwait(false);
             }
             Logger.LogInformation(context?.BackgroundJob.Id, "CleanUpTransferServiceLogs: {Res} logs in Hangfire.[Hash] are deleted", res);
         }

@@ -106,11 +106,7 @@ public class LePortalProcessor : BaseBackgroundProcessor<LePortalProcessor>
                     isOneTimeExecution,
                     CancellationToken.None
                 ),
-            () =>
-            {
-                var cronInfo = CronInfo.ConvertFromCronExpression(cronExpression);
-                return cronInfo.CronExpression;
-            },
+            () => CronInfo.ConvertFromCronExpression(cronExpression).CronExpression,
             new RecurringJobOptions { TimeZone = TimeZoneInfo.Local }
         );
         return jobId;

@@ -243,7 +243,7 @@ public class Import21Processor : BaseBackgroundProcessor<Import21Processor>
 
         argstring += " -c " + connectionName;
 
-        return (argstring);
+        return argstring;
     }
 
     protected static async IAsyncEnumerable<string> MoveFileFromSource2TargetFolder(string sourceFolder, string targetPath,

@@ -255,7 +255,7 @@ namespace Torrador.FileTransfer.Service.Backend.Processor._301
             var serviceConfig = GetConfig(tenantName);
 
             var pattern = string.IsNullOrEmpty(serviceConfig?.IncludePattern) ? "*" : serviceConfig.IncludePattern.Trim();
-            string? excludePattern = string.IsNullOrEmpty(serviceConfig?.ExcludePattern) ? (string?)null : serviceConfig.ExcludePattern.Replace("*", "").Trim();
+            string? excludePattern = string.IsNullOrEmpty(serviceConfig?.ExcludePattern) ? null : serviceConfig.ExcludePattern.Replace("*", "").Trim();
 
             var di = new DirectoryInfo(folder);
 
@@ -283,16 +283,16 @@ namespace Torrador.FileTransfer.Service.Backend.Processor._301
             if (filterFiles != null)
             {
                 matchingFiles = matchingFiles
-                    .Where(@file => @file.LastWriteTime >= start && @file.LastWriteTime <= end && filterFiles(@file))
-                    .OrderBy(@file => @file.CreationTime)
+                    .Where(file => file.LastWriteTime >= start && file.LastWriteTime <= end && filterFiles(file))
+                    .OrderBy(file => file.CreationTime)
                     .Distinct()
                     .ToList();
             }
             else
             {
                 matchingFiles = matchingFiles
-                    .Where(@file => @file.LastWriteTime >= start && @file.LastWriteTime <= end)
-                    .OrderBy(@file => @file.CreationTime)
+                    .Where(file => file.LastWriteTime >= start && file.LastWriteTime <= end)
+                    .OrderBy(file => file.CreationTime)
                     .Distinct()
                     .ToList();
             }

@@ -168,8 +168,7 @@ namespace Torrador.FileTransfer.Service.Backend.Processor._301
                         log.Status = count >= 0 ? 1 : log.Status;
 
 
-                        var countt = count > 0 ? count : 0;
-                        Interlocked.Add(ref msgTotalAnfm, countt);
+                        Interlocked.Add(ref msgTotalAnfm, count > 0 ? count : 0);
                         imported = true;
                         innerDb.TMdkImportServiceLog.AddOrUpdate(log);
                     }
@@ -192,8 +191,7 @@ namespace Torrador.FileTransfer.Service.Backend.Processor._301
                         }
 
                         logMbeg.Status = count >= 0 ? 1 : logMbeg.Status;
-                        var countt = count > 0 ? count : 0;
-                        Interlocked.Add(ref msgTotalMbeg, countt);
+                        Interlocked.Add(ref msgTotalMbeg, count > 0 ? count : 0);
                         imported = true;
                         innerDb.TMdkImportServiceLog.AddOrUpdate(logMbeg);
                     }

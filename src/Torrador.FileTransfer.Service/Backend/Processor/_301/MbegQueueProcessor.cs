@@ -64,7 +64,7 @@ public class MbegQueueProcessor : BaseBackgroundProcessor<MbegQueueProcessor>
 
         if (!isTokenValid)
         {
-          ILoggerExtensions.LogError(this.Logger, context?.BackgroundJob.Id, "Edifact Token is invalid. MBEG-Queue process will be aborted. Please check internet connection and proxy settings!");
+          this.Logger.LogError(context?.BackgroundJob.Id, "Edifact Token is invalid. MBEG-Queue process will be aborted. Please check internet connection and proxy settings!");
 
           return;
         }
@@ -77,7 +77,7 @@ public class MbegQueueProcessor : BaseBackgroundProcessor<MbegQueueProcessor>
           return;
         }
 
-        var connectionString = MDKM.Common.Helper.DatabaseConnectionHelper.BuildConnectionString(instance);
+        var connectionString = DatabaseConnectionHelper.BuildConnectionString(instance);
 
         await using var dbContextDisposable = new MDKMAppDbContext().AsAsyncDisposable(out var dbContext).ConfigureAwait(false);
 
@@ -100,7 +100,7 @@ public class MbegQueueProcessor : BaseBackgroundProcessor<MbegQueueProcessor>
       }
       catch (Exception e)
       {
-        ILoggerExtensions.LogError(this.Logger, context?.BackgroundJob.Id, e, "MbegQueueProcessor::Execute exit because of an error");
+        this.Logger.LogError(context?.BackgroundJob.Id, e, "MbegQueueProcessor::Execute exit because of an error");
 
         throw;
       }
