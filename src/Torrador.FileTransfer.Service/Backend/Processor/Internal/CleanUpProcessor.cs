@@ -29,7 +29,7 @@ public class CleanUpProcessor : BaseBackgroundProcessor<CleanUpProcessor>
     {
         var registrationName = $"CleanUpProcessor_{tenantName}";
 
-        return RegisterJob(cronTab, tenantName, queueName: "default", registrationName);
+        return RegisterJob(cronTab, tenantName, queueName: TenantProcessor.DefaultQueue, registrationName);
     }
 
     [SkipWhenPreviousJobIsRunning]

@@ -50,7 +50,7 @@ public class InkaRequeuerProcessor : BaseBackgroundProcessor<InkaRequeuerProcess
     public static string Register(string cronTab, string tenantName)
     {
         var id = $"{nameof(InkaRequeuerProcessor)}_{tenantName}";
-        return RegisterJob(cronTab, tenantName, "default", id);
+        return RegisterJob(cronTab, tenantName, TenantProcessor.DefaultQueue, id);
     }
 
     /// <inheritdoc />

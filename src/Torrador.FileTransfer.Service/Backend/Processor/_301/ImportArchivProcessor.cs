@@ -63,7 +63,7 @@ namespace Torrador.FileTransfer.Service.Backend.Processor._301
 
                     db = new MDKMAppDbContext();
                     db.InstanceConnectionString = connectionString;
-                    if (await CheckStatusOfAnfmImportArchiv(tenantName, "AnfmArchiv", db, Logger, context).ConfigureAwait(false))
+                    if (await CheckStatusOfAnfmImportArchiv(tenantName, ProcessName, db, Logger, context).ConfigureAwait(false))
                     {
                         return;
                     }
