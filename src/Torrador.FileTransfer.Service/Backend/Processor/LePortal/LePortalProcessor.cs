@@ -90,8 +90,7 @@ public class LePortalProcessor : BaseBackgroundProcessor<LePortalProcessor>
         var jobId = BuildProcessJobId(hangfireName);
 
         RecurringJob.AddOrUpdate(
-            // This line calls RecurringJob.AddOrUpdate, which is responsible for adding a new recurring job or updating an existing one
-            jobId, // The jobId variable is created by calling BuildProcessJobId(hangfireName). Its value is built by BuildProcessJobId method, which takes hangfireName as a parameter
+            jobId,
             queueName,
             () =>
                 new LePortalProcessor().Execute(
