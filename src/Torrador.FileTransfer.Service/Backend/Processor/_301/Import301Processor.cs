@@ -27,7 +27,7 @@ namespace Torrador.FileTransfer.Service.Backend.Processor._301
             KhFile = 1
         }
 
-        public static new bool Activated { get; set; } = true;
+        public static bool Activated { get; set; } = true;
 
         private IQueryable<tMdkImportServiceLog>? _importLogs;
 

@@ -119,7 +119,7 @@ namespace Torrador.FileTransfer.Service.Backend.Processor._301
             return jobId;
         }
 
-        public new static ImportArchivProcessor? RunningInstance { get; private set; }
+        public static ImportArchivProcessor? RunningInstance { get; private set; }
 
         private static string ProcessName = "AnfmArchiv";
 
